@@ -84,8 +84,8 @@ namespace RenderFormats
 
             // The origin is moved to the lower-left corner of the view so that plotter coordinates
             // start at zero there. Translation is applied after scaling, so the offsets are
-            // already in plotter units.
-            double left = (ViewCenter.x - width / 2) * toHpGlInch;
+            // already in plotter units. The paper width times ratio is the view's width in view units.
+            double left = (ViewCenter.x - width * ratio / 2) * toHpGlInch;
             double bottom = (ViewCenter.y - (ViewSize / 2)) * (toHpGlInch);
 
             hpglMatrix.IdentityMatrix();
@@ -304,7 +304,7 @@ namespace RenderFormats
             // Dashed line types are broken into segments by the line type itself, which calls back
             // into this renderer. Highlight drawing always stays solid.
             if (!PenStyle.LineType.IsDrawSolid(this) &&
-                ActiveHighLightFilter == vdRender.HighLightFilter.Normal)
+                ActiveHighLightFilter == vdRender.HighLightFilter.WithoutHighLightElements)
             {
                 PenStyle.LineType.DrawLine3d(sender, this, sp, ep, 0.0, true);
                 return;
@@ -344,16 +344,16 @@ namespace RenderFormats
                 return;
 
             if (!PenStyle.LineType.IsDrawSolid(this) &&
-                ActiveHighLightFilter == vdRender.HighLightFilter.Normal)
+                ActiveHighLightFilter == vdRender.HighLightFilter.WithoutHighLightElements)
             {
                 PenStyle.LineType.DrawPLine3d(sender, this, points, 0.0);
                 return;
             }
 
-            // For UCS section clipping, the points are taken to world space and clipped there,
+            // For section clipping, the points are taken to world space and clipped there,
             // then taken back to ECS before output. Nothing is drawn if clipping removes
             // everything.
-            if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.UCS &&
+            if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.On &&
                 SectionClips != null && SectionClips.Count > 0)
             {
                 if (mEcs2WorldMatrix != null)
@@ -395,7 +395,7 @@ namespace RenderFormats
             {
                 gPoints cpoints = inpoints;
 
-                if (ptype == vdRender.PolygonType.TriangleStrip)
+                if (ptype == vdRender.PolygonType.TRIANGLE_STRIP)
                     cpoints = gPoints.gPointsFromTriangleStrip(inpoints);
 
                 grHatch.FillPolygon(sender, this, PenStyle.PrintingExtra.FillStyle, cpoints);
@@ -407,7 +407,7 @@ namespace RenderFormats
 
             // Points are transformed to view space here, so the view matrix pushed next must stay
             // active until DrawSolidChilds finishes.
-            gPoints points = CurrentMatrix.Transform(inpoints, ptype == vdRender.PolygonType.TriangleStrip);
+            gPoints points = CurrentMatrix.Transform(inpoints, ptype == vdRender.PolygonType.TRIANGLE_STRIP);
 
             PushToViewMatrix();
 
@@ -484,7 +484,7 @@ namespace RenderFormats
             if (IsScanMode)
                 return;
 
-            if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.UCS &&
+            if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.On &&
                    SectionClips != null && SectionClips.Count > 0 &&
                    !IsSectionVisible(mEcs2WorldMatrix.Transform(new gPoint())))
                 return;

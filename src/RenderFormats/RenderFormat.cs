@@ -785,7 +785,7 @@ namespace RenderFormats
         {
             mEcs2WorldMatrix = null;
             mWorld2EcsMatrix = null;
-            if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.ByEcs && this.SectionClips != null && this.SectionClips.Count > 0)
+            if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.On && this.SectionClips != null && this.SectionClips.Count > 0)
             {
                 mEcs2WorldMatrix = this.CurrentMatrix * this.StartedViewToWorldMatrix;
                 mWorld2EcsMatrix = mEcs2WorldMatrix.GetInvertion();
@@ -806,7 +806,7 @@ namespace RenderFormats
         /// </summary>
         internal bool SectionClipPoints(ref gPoints inpoints, ref vdRender.PolygonType ptype, bool isSolidFil)
         {
-            if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.ByEcs && this.SectionClips != null && this.SectionClips.Count > 0)
+            if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.On && this.SectionClips != null && this.SectionClips.Count > 0)
             {
                 gPoints pts = Matrix.Identity.Transform(inpoints, ptype == PolygonType.Islands);
                 ptype = PolygonType.Arbitrary;

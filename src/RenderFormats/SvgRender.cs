@@ -352,7 +352,7 @@ namespace RenderFormats
         {
             // Alpha runs from 0 to 255 and becomes an SVG opacity from 0 to 1. Example: 128 gives
             // about 0.502.
-            this.WriteAttributeString("opacity", Serializer.DoubleToString(this.PenStyle.AlphaBlending / 255.0, this.DoublePrecisionFormat2));
+            this.WriteAttributeString("opacity", Serializer.DoubleToString(this.PenStyle.AlphaBlending / 255.0, DoublePrecisionFormat2));
         }
 
 
@@ -1066,7 +1066,7 @@ namespace RenderFormats
                 if (!this.SectionClipPoints(ref rectpts, ref polygonType, true))
                     return;
 
-                this.PushClipPerigram(this.CurrentMatrix, rectpts, GpcWrapper.ClippingOperation.Intersection);
+                this.PushClipPerigram(this.CurrentMatrix, rectpts, GpcWrapper.ClippingOperation.INTERSECTION);
 
                 needpop = true;
             }
