@@ -386,6 +386,16 @@ namespace RenderFormats
                     WriteAttributeString("vd_tooltip", tooltip.ToolTip);
             }
 
+            if ((mExportFlags & SVGExportPropertiesFlags.WriteLayerInfo) == SVGExportPropertiesFlags.WriteLayerInfo)
+            {
+                ISupport_grLayer layeredobj = obj as ISupport_grLayer;
+                if (layeredobj != null)
+                {
+                    IgrLayer layer = layeredobj.Layer;
+                    if (layer != null)
+                        WriteAttributeString("vd_layer", layer.Name);
+                }
+            }
             IUrl url = obj as IUrl;
             if (url != null && url.URL != "")
             {
@@ -398,16 +408,6 @@ namespace RenderFormats
                 {
                     WriteStartElement("a");
                     m_XmlWriter.WriteAttributeString("xlink", "href", null, url.URL);
-                }
-            }
-            if ((mExportFlags & SVGExportPropertiesFlags.WriteLayerInfo) == SVGExportPropertiesFlags.WriteLayerInfo)
-            {
-                ISupport_grLayer layeredobj = obj as ISupport_grLayer;
-                if (layeredobj != null)
-                {
-                    IgrLayer layer = layeredobj.Layer;
-                    if (layer != null)
-                        WriteAttributeString("vd_layer", layer.Name);
                 }
             }
         }
@@ -838,8 +838,6 @@ namespace RenderFormats
                     case '\r':
                         continue;
                 }
-                // The push happens for every character but the pop happens only when a shape is
-                // found; a character without shape info leaves an unmatched push.
                 this.PushMatrix(locMat);
                 TrueTypeAnalyzer.ShapeInfo shapeinfo = style.getShapeInfo(charcode, null);
                 if (shapeinfo != null)
@@ -856,6 +854,8 @@ namespace RenderFormats
                     // character.
                     locMat.TranslateMatrix(shapeinfo.advance_x, shapeinfo.advance_y);
                 }
+                else
+                    this.PopMatrix();
             }
         }
         /// <summary>
@@ -953,10 +953,10 @@ namespace RenderFormats
 
             string matrixstr = null;
             Matrix locMat = new Matrix();
-            // Glyphs are written with font-size 1, so this matrix supplies the em-height scale and
-            // moves the baseline into place before the current and view transforms are applied.
-            locMat.ScaleMatrix((double)style.EmHeight, (double)style.EmHeight, 1);
-            locMat.TranslateMatrix(0, -style.EmHeight);
+            // Glyphs are written with font-size 1, so this matrix supplies the em-height scale, turns
+            // SVG's y-down glyphs to the text's y up and moves the baseline to -Ascent before the
+            // current and view transforms are applied.
+            locMat.ScaleMatrix((double)style.EmHeight, -(double)style.EmHeight, 1);
             locMat.TranslateMatrix(style.TopLeftOffsetX, -(style.TopLeftOffsetY + style.Ascent));
             locMat.Multiply(CurrentMatrix);
             locMat.Multiply(this.get_View2PixelMatrix);
@@ -1033,12 +1033,12 @@ namespace RenderFormats
             if (imgname == null)
                 return;
 
-            // SVG draws the image in a unit square. This matrix stretches it to cWidth by cHeight
-            // and moves it by a half-unit in y to match the image placement.
+            // SVG draws the image in a unit square with its top row at y 0. This matrix stretches it
+            // to cWidth by cHeight and flips it about its middle, so that the top row lies at cHeight.
             Matrix addscal = new Matrix();
 
             addscal.TranslateMatrix(0, -0.5);
-            addscal.ScaleMatrix(cWidth, cHeight);
+            addscal.ScaleMatrix(cWidth, -cHeight);
             addscal.TranslateMatrix(0, cHeight * 0.5);
 
             addscal.Multiply(CurrentMatrix);

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using RenderFormats.Example;
+using VectorDraw.Geometry;
 using VectorDraw.Render;
 
 namespace RenderFormats.Tests
@@ -10,6 +12,8 @@ namespace RenderFormats.Tests
     static class Exported
     {
         public static readonly XNamespace Svg = "http://www.w3.org/2000/svg";
+
+        public static readonly XNamespace XLink = "http://www.w3.org/1999/xlink";
 
         public static string NewFolder()
         {
@@ -22,7 +26,18 @@ namespace RenderFormats.Tests
         {
             string file = Path.Combine(NewFolder(), "drawing.svg");
             SampleDrawing.Export(render, file, draw ?? new SampleDrawing().Draw);
-            return XDocument.Load(file);
+            return XDocument.Load(file, LoadOptions.PreserveWhitespace);
+        }
+
+        /// <summary>The figure groups of an exported SVG.</summary>
+        public static XElement[] FiguresOf(XDocument svg)
+        {
+            return svg.Root.Element(Svg + "g").Elements(Svg + "g").ToArray();
+        }
+
+        public static gPoints Rectangle(double left, double bottom, double right, double top)
+        {
+            return new gPoints { new gPoint(left, bottom), new gPoint(right, bottom), new gPoint(right, top), new gPoint(left, top) };
         }
 
         public static string HpglOf(Action<vdRender> draw = null)

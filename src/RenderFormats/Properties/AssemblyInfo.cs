@@ -6,3 +6,4 @@ using System.Runtime.InteropServices;
 [assembly: AssemblyFileVersion(vdVersionInfo.Constants.Standard)]
 [assembly: Guid(vdVersionInfo.Constants.GUID_VECTRODRAW_RENDERFORMATS_LIB)]
 [assembly: ComVisible(false)]
+[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("RenderFormats.Tests")]
