@@ -40,10 +40,12 @@ namespace RenderFormats.Tests
             return new gPoints { new gPoint(left, bottom), new gPoint(right, bottom), new gPoint(right, top), new gPoint(left, top) };
         }
 
-        public static string HpglOf(Action<vdRender> draw = null)
+        public static string HpglOf(Action<vdRender> draw = null, HPGLRender render = null)
         {
             string file = Path.Combine(NewFolder(), "drawing.hpg");
-            SampleDrawing.Export(new HPGLRender { PathFileName = file }, file, draw ?? new SampleDrawing().Draw);
+            render = render ?? new HPGLRender();
+            render.PathFileName = file;
+            SampleDrawing.Export(render, file, draw ?? new SampleDrawing().Draw);
             return File.ReadAllText(file);
         }
     }

@@ -100,9 +100,7 @@ namespace RenderFormats.Tests
 
             HPGLRender hpgl = new HPGLRender();
             ApplyPlane(hpgl, 40, 1);
-            string file = Path.Combine(NewFolder(), "drawing.hpg");
-            SampleDrawing.Export(hpgl, file, new SampleDrawing().Draw);
-            string written = File.ReadAllText(file);
+            string written = HpglOf(null, hpgl);
             Assert.Contains("PW1;PU,128,72;PD;PA,160,48;PA,224,96;PU;", written);
             Assert.DoesNotContain("PU,32,203;", written);
         }
