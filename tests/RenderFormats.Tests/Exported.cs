@@ -6,6 +6,9 @@ using RenderFormats.Example;
 using VectorDraw.Geometry;
 using VectorDraw.Render;
 
+// The text of System.Drawing under Mono (libgdiplus) is not safe across threads: one test at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace RenderFormats.Tests
 {
     /// <summary>Runs an export as the example's host does and reads back what it wrote.</summary>
