@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using RenderFormats.Example;
+using VectorDraw.DrawElements;
 using VectorDraw.Geometry;
 using VectorDraw.Render;
 
@@ -36,6 +37,12 @@ namespace RenderFormats.Tests
         public static XElement[] FiguresOf(XDocument svg)
         {
             return svg.Root.Element(Svg + "g").Elements(Svg + "g").ToArray();
+        }
+
+        /// <summary>The group of the one figure that draw draws with pen.</summary>
+        public static XElement FigureOf(SvgRender render, vdGdiPenStyle pen, Action<vdRender> draw)
+        {
+            return FiguresOf(SvgOf(render, r => SampleDrawing.DrawFigure(r, new Figure(), pen, () => draw(r))))[0];
         }
 
         public static gPoints Rectangle(double left, double bottom, double right, double top)

@@ -3,7 +3,6 @@ using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
-using RenderFormats.Example;
 using RenderFormats.Resources;
 using VectorDraw.DrawElements;
 using VectorDraw.Geometry;
@@ -86,7 +85,7 @@ namespace RenderFormats.Tests
         [Fact]
         public void NestedClipsAreBalancedAndIntersected()
         {
-            XElement figure = FiguresOf(SvgOf(new SvgRender(), r => SampleDrawing.DrawFigure(r, new Figure { HandleId = 9 }, new vdGdiPenStyle(), () =>
+            XElement figure = FigureOf(new SvgRender(), new vdGdiPenStyle(), r =>
             {
                 r.PushClipPolygon(Rectangle(0, 0, 50, 50));
                 r.PushClipPolygon(Rectangle(25, 25, 75, 75));
@@ -94,7 +93,7 @@ namespace RenderFormats.Tests
                 r.PopClipPolygon();
                 r.PopClipPolygon();
                 r.DrawLine(this, new gPoint(1, 2), new gPoint(3, 4));
-            })))[0];
+            });
 
             XElement outer = figure.Element(Svg + "g");
             XElement inner = outer.Element(Svg + "g");
@@ -118,11 +117,11 @@ namespace RenderFormats.Tests
             Assert.Equal("10.000000,63.316797 56.140000,63.316797 ", (string)figures[3].Element(Svg + "polyline").Attribute("points"));
             Assert.Null(figures[4].Element(Svg + "text"));
 
-            XElement outlined = FiguresOf(SvgOf(new SvgRender(), r => SampleDrawing.DrawFigure(r, new Figure(), new vdGdiPenStyle(), () =>
+            XElement outlined = FigureOf(new SvgRender(), new vdGdiPenStyle(), r =>
             {
                 r.DrawString(this, new grTextStyle("simplex.shx", 5), null, "I\tI", null);
                 r.DrawLine(this, new gPoint(1, 2), new gPoint(3, 4));
-            })))[0];
+            });
             Assert.Equal(2, outlined.Elements(Svg + "polygon").Count());
             Assert.Equal("1.000000,2.000000 3.000000,4.000000 ", (string)outlined.Element(Svg + "polyline").Attribute("points"));
         }
@@ -131,12 +130,12 @@ namespace RenderFormats.Tests
         public void SolidFillsArePolygonsAndPatternFillsAreHatchLines()
         {
             gPoints square = Rectangle(10, 10, 20, 20);
-            XElement solid = FiguresOf(SvgOf(new SvgRender(), r => SampleDrawing.DrawFigure(r, new Figure(), new vdGdiPenStyle { PrintingExtra = new PrintingExtra { FillStyle = PSFillStyleFlag.LFSolid } },
-                () => r.DrawSolidPolygon(this, square, vdRender.PolygonType.REGULAR))))[0];
+            XElement solid = FigureOf(new SvgRender(), new vdGdiPenStyle { PrintingExtra = new PrintingExtra { FillStyle = PSFillStyleFlag.LFSolid } },
+                r => r.DrawSolidPolygon(this, square, vdRender.PolygonType.REGULAR));
             Assert.Single(solid.Elements(Svg + "polygon"));
 
-            XElement checker = FiguresOf(SvgOf(new SvgRender(), r => SampleDrawing.DrawFigure(r, new Figure(), new vdGdiPenStyle { PrintingExtra = new PrintingExtra { FillStyle = PSFillStyleFlag.Checker } },
-                () => r.DrawSolidPolygon(this, square, vdRender.PolygonType.REGULAR))))[0];
+            XElement checker = FigureOf(new SvgRender(), new vdGdiPenStyle { PrintingExtra = new PrintingExtra { FillStyle = PSFillStyleFlag.Checker } },
+                r => r.DrawSolidPolygon(this, square, vdRender.PolygonType.REGULAR));
             Assert.Empty(checker.Elements(Svg + "polygon"));
             // 80 pixels each way, a line every 8 pixels, in two directions.
             Assert.Equal(20, checker.Elements(Svg + "polyline").Count());
@@ -147,8 +146,8 @@ namespace RenderFormats.Tests
         {
             string folder = NewFolder();
             ImageBind image = new ImageBind(new Bitmap(16, 16));
-            XElement figure = FiguresOf(SvgOf(new SvgRender { PathFileName = folder }, r => SampleDrawing.DrawFigure(r, new Figure(), new vdGdiPenStyle(),
-                () => r.DrawImagePolygon(this, image, 0, new Vector(0.5, 0.5, 1), Rectangle(0, 0, 20, 10)))))[0];
+            XElement figure = FigureOf(new SvgRender { PathFileName = folder }, new vdGdiPenStyle(),
+                r => r.DrawImagePolygon(this, image, 0, new Vector(0.5, 0.5, 1), Rectangle(0, 0, 20, 10)));
 
             Assert.NotNull(figure.Element(Svg + "clipPath"));
             XElement[] tiles = figure.Element(Svg + "g").Elements(Svg + "image").ToArray();
