@@ -801,14 +801,14 @@ namespace RenderFormats
         }
         /// <summary>
         /// Clips the polygon in world coordinates and converts it back. Returns false when fewer
-        /// than 3 points remain, meaning nothing should be drawn; islands become one arbitrary
-        /// polygon.
+        /// than 3 points remain, meaning nothing should be drawn; a triangle strip becomes one
+        /// arbitrary polygon, its outline.
         /// </summary>
         internal bool SectionClipPoints(ref gPoints inpoints, ref vdRender.PolygonType ptype, bool isSolidFil)
         {
             if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.On && this.SectionClips != null && this.SectionClips.Count > 0)
             {
-                gPoints pts = Matrix.Identity.Transform(inpoints, ptype == PolygonType.Islands);
+                gPoints pts = Matrix.Identity.Transform(inpoints, ptype == PolygonType.TRIANGLE_STRIP);
                 ptype = PolygonType.Arbitrary;
                 
                 if (mEcs2WorldMatrix != null) mEcs2WorldMatrix.Transform(pts);
@@ -835,7 +835,7 @@ namespace RenderFormats
             if (!SectionClipPoints(ref inpoints, ref ptype, /*IsSolidFill*/true)) return true;
             Matrix matrix = new Matrix(this.PenStyle.MaterialMatrix);
             double incx = 1, incy = 1;
-            gPoints pts = matrix.Transform(inpoints, ptype == PolygonType.Islands);
+            gPoints pts = matrix.Transform(inpoints, ptype == PolygonType.TRIANGLE_STRIP);
             Vd.Box bound = pts.GetBox();
             gPoint p = new gPoint(bound.Min); //init point for filling;
             // Snaps the start corner down to a whole cell so tiles line up with the material

@@ -121,6 +121,8 @@ namespace RenderFormats.Tests
                 });
                 SampleDrawing.DrawFigure(r, new Figure { HandleId = 3 }, new vdGdiPenStyle(), () =>
                     r.DrawString(this, new grTextStyle("DejaVu Sans", 6), null, "RenderFormats", null));
+                SampleDrawing.DrawFigure(r, new Figure { HandleId = 4 }, new vdGdiPenStyle(), () =>
+                    r.DrawSolidPolygon(this, new gPoints { new gPoint(20, 20), new gPoint(40, 20), new gPoint(20, 40), new gPoint(40, 40) }, vdRender.PolygonType.TRIANGLE_STRIP));
             }));
 
             Assert.Equal("0.000000,0.000000 10.000000,0.000000 10.000000,10.000000 0.000000,10.000000 0.000000,0.000000 ",
@@ -131,6 +133,8 @@ namespace RenderFormats.Tests
             Assert.NotEmpty(glyphs);
             Assert.All(glyphs, g => Assert.All(((string)g.Attribute("points")).Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries),
                 point => Assert.True(double.Parse(point.Split(',')[0], System.Globalization.CultureInfo.InvariantCulture) <= 30.000001)));
+            Assert.Equal("20.000000,20.000000 20.000000,40.000000 30.000000,40.000000 30.000000,20.000000 20.000000,20.000000 ",
+                (string)figures[3].Element(Svg + "polygon").Attribute("points"));
         }
     }
 }

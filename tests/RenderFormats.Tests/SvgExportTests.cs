@@ -154,6 +154,13 @@ namespace RenderFormats.Tests
             Assert.Equal(6, tiles.Length);
             Assert.Equal("matrix(8.00000000 0.00000000 0.00000000 -8.00000000 16.00000000 16.00000000)", (string)tiles[5].Attribute("transform"));
             Assert.True(File.Exists(Path.Combine(folder, "Im" + image.Id + ".png")));
+
+            Matrix tenth = new Matrix();
+            tenth.ScaleMatrix(0.1, 0.1, 1);
+            XElement strip = FigureOf(new SvgRender { PathFileName = folder }, new vdGdiPenStyle { MaterialBind = image, MaterialMatrix = tenth },
+                r => r.DrawSolidPolygon(this, new gPoints { new gPoint(40, 20), new gPoint(90, 20), new gPoint(40, 33), new gPoint(90, 33) }, vdRender.PolygonType.TRIANGLE_STRIP));
+            Assert.Equal("M40.000000,20.000000 40.000000,33.000000 90.000000,33.000000 90.000000,20.000000 40.000000,20.000000  z",
+                (string)strip.Element(Svg + "clipPath").Element(Svg + "path").Attribute("d"));
         }
     }
 }
