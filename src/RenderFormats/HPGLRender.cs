@@ -350,16 +350,18 @@ namespace RenderFormats
                 return;
             }
 
-            // For section clipping, the points are taken to world space and clipped there,
-            // then taken back to ECS before output. Nothing is drawn if clipping removes
+            // For section clipping, a copy of the points is taken to world space and clipped
+            // there, then taken back to ECS before output. Nothing is drawn if clipping removes
             // everything.
             if (GlobalProperties.Wire2dSectionClip == vdRenderGlobalProperties.Wire2dSectionClipFlag.On &&
                 SectionClips != null && SectionClips.Count > 0)
             {
+                gPoints wpoints = new gPoints();
+                wpoints.AddRange(points);
                 if (mEcs2WorldMatrix != null)
-                    mEcs2WorldMatrix.Transform(points);
+                    mEcs2WorldMatrix.Transform(wpoints);
 
-                vdArray<gPoints> poly = new vdArray<gPoints>(new gPoints[] { points });
+                vdArray<gPoints> poly = new vdArray<gPoints>(new gPoints[] { wpoints });
 
                 SectionClips.CLipPoints(poly);
 

@@ -235,8 +235,9 @@ namespace RenderFormats
                                 }
                                 catch
                                 {
-                                    // A drawing failure drops the bitmap so Empty is returned; the
-                                    // bitmap is left undisposed.
+                                    // A drawing failure releases the bitmap so Empty is returned.
+                                    gr.Dispose();
+                                    bmp.Dispose();
                                     bmp = null;
                                 }
                             }
@@ -703,15 +704,16 @@ namespace RenderFormats
 		}
 
         /// <summary>
-        /// Copies the whole memory stream to a new file from its start; any failure returns false.
-        /// The counter advances by the buffer size, so the loop ends on the zero-read check or
-        /// length.
+        /// Copies the whole memory stream to a new file from its start; any failure closes the
+        /// file and returns false. The counter advances by the buffer size, so the loop ends on
+        /// the zero-read check or length.
         /// </summary>
         public virtual bool StreamToFile(System.IO.MemoryStream stream, string filename)
         {
+            FileStream fs = null;
             try
             {
-                FileStream fs = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read);
+                fs = new FileStream(filename, FileMode.Create, FileAccess.Write, FileShare.Read);
                 stream.Seek(0, SeekOrigin.Begin);
                 byte[] bytes = new byte[4096];
                 int readbytes = 0;
@@ -726,6 +728,7 @@ namespace RenderFormats
             }
             catch
             {
+                if (fs != null) fs.Close();
                 return false;
             }
         }

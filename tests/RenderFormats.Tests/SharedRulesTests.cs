@@ -103,6 +103,14 @@ namespace RenderFormats.Tests
             string written = HpglOf(null, hpgl);
             Assert.Contains("PW1;PU,128,72;PD;PA,160,48;PA,224,96;PU;", written);
             Assert.DoesNotContain("PU,32,203;", written);
+
+            gPoints line = new gPoints { new gPoint(50, 10), new gPoint(60, 10) };
+            Matrix shift = new Matrix();
+            shift.TranslateMatrix(0, 10);
+            hpgl = new HPGLRender();
+            ApplyPlane(hpgl, 40, 1);
+            HpglOf(r => { r.PushMatrix(shift); r.DrawPLine(this, line); r.PopMatrix(); }, hpgl);
+            Assert.Equal(10, line[0].y);
         }
 
         [Fact]
