@@ -372,13 +372,13 @@ namespace RenderFormats
 
                 WriteAttributeString("typename", obj.GetType().Name);
 
-                IVDHandle hantlehead = obj as IVDHandle;
-                if (hantlehead != null)
+                IVDHandle handleobj = obj as IVDHandle;
+                if (handleobj != null)
                 {
                     // Kept so that the primitives drawn inside this figure can tag themselves with
                     // the same id through WriteCurrentFigureHandleId.
-                    mCurrentIdValue = hantlehead.HandleId.ToString();
-                    this.WriteAttributeString("id", hantlehead.HandleId.ToString());
+                    mCurrentIdValue = handleobj.HandleId.ToString();
+                    this.WriteAttributeString("id", handleobj.HandleId.ToString());
                 }
 
                 IToolTip tooltip = obj as IToolTip;
@@ -461,7 +461,7 @@ namespace RenderFormats
         /// With view-coordinate output, points are already in view space, so identity is returned;
         /// otherwise the full view-to-pixel transform is used.
         /// </summary>
-        private Matrix get_View2PixelMatrix
+        private Matrix View2OutputMatrix
         {
             get
             {
@@ -470,7 +470,7 @@ namespace RenderFormats
                 return this.View2PixelMatrix;
             }
         }
-        private Matrix get_World2Pixelmatrix
+        private Matrix World2OutputMatrix
         {
             get
             {
@@ -545,7 +545,7 @@ namespace RenderFormats
                 WriteAttributeString("version", "1.1");
                 WriteAttributeString("baseProfile", "full");
                 Box clip = ClipBounds.ToBox();
-                clip.TransformBy(this.get_View2PixelMatrix);
+                clip.TransformBy(this.View2OutputMatrix);
                 WriteAttributeString("viewBox", Serializer.DoubleToString(clip.Min.x, DoublePrecisionFormat) + " "
                         + Serializer.DoubleToString(clip.Min.y, DoublePrecisionFormat) + " "
                         + Serializer.DoubleToString(clip.Width, DoublePrecisionFormat) + " "
@@ -654,7 +654,7 @@ namespace RenderFormats
 
             foreach (gPoints pts in pointslist)
             {
-                gPoints newpts = get_View2PixelMatrix.Transform(pts, false);
+                gPoints newpts = View2OutputMatrix.Transform(pts, false);
                 WriteStartElement("path");
                 WriteAttributeString("d", "M" + this.gPointsToString(newpts, this.DoublePrecisionFormat) + " z"); 
                 WriteEndElement();
@@ -726,7 +726,7 @@ namespace RenderFormats
                     {
                         if (mWorld2EcsMatrix != null)
                             mWorld2EcsMatrix.Transform(pt);
-                        this.get_World2Pixelmatrix.Transform(pt);
+                        this.World2OutputMatrix.Transform(pt);
 
                         WriteStartElement("polyline");
                         this.WriteCurrentFigureHandleId();
@@ -738,7 +738,7 @@ namespace RenderFormats
                 }
                 else
                 {
-                    this.get_World2Pixelmatrix.Transform(pts);
+                    this.World2OutputMatrix.Transform(pts);
 
                     WriteStartElement("polyline");
                     this.WriteCurrentFigureHandleId();
@@ -764,7 +764,7 @@ namespace RenderFormats
             WriteStartElement("polygon");
             gPoints pts = new gPoints();
             pts.AddRange(this.ClipBounds.ToBox());
-            this.get_View2PixelMatrix.Transform(pts);
+            this.View2OutputMatrix.Transform(pts);
             WriteAttributeString("points", gPointsToString(pts, DoublePrecisionFormat));
             WriteAttributeString("fill",SystemColorToString(color));           
             WriteAttributeString("stroke", "none");
@@ -803,7 +803,7 @@ namespace RenderFormats
 
             // The flag tells Transform that the points are a triangle strip, so it can produce an
             // ordinary point list.
-            gPoints scaledpts = get_World2Pixelmatrix.Transform(inpoints, ptype == vdRender.PolygonType.TRIANGLE_STRIP);
+            gPoints scaledpts = World2OutputMatrix.Transform(inpoints, ptype == vdRender.PolygonType.TRIANGLE_STRIP);
 
             WriteStartElement("polygon");
             WriteActiveOpacity();
@@ -929,7 +929,7 @@ namespace RenderFormats
 
                 {
                     pts.AddRange(txtbox);
-                    get_World2Pixelmatrix.Transform(pts);
+                    World2OutputMatrix.Transform(pts);
                     WriteStartElement("polygon");
                     WriteCurrentFigureHandleId();
                     WriteActiveFill();
@@ -959,7 +959,7 @@ namespace RenderFormats
             locMat.ScaleMatrix((double)style.EmHeight, -(double)style.EmHeight, 1);
             locMat.TranslateMatrix(style.TopLeftOffsetX, -(style.TopLeftOffsetY + style.Ascent));
             locMat.Multiply(CurrentMatrix);
-            locMat.Multiply(this.get_View2PixelMatrix);
+            locMat.Multiply(this.View2OutputMatrix);
             // Eight decimals are used because the matrix scale factors are small and lower
             // precision would distort the text.
             matrixstr = this.Matrix2dString(locMat, DoublePrecisionFormat8);
@@ -1043,7 +1043,7 @@ namespace RenderFormats
 
             addscal.Multiply(CurrentMatrix);
 
-            string transformstr = this.Matrix2dString(addscal* this.get_View2PixelMatrix, DoublePrecisionFormat8);
+            string transformstr = this.Matrix2dString(addscal* this.View2OutputMatrix, DoublePrecisionFormat8);
             if (transformstr == null)
                 return;
 
