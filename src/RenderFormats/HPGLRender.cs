@@ -246,16 +246,16 @@ namespace RenderFormats
             base.PenStyleChanged(previousPen);
 
             double penwidth = PenStyle.GetPixelWidth(this);
-            double  olwidth = penwidth;
+            double  oldwidth = penwidth;
 
             if (previousPen != null)
-                olwidth = previousPen.GetPixelWidth(this);
+                oldwidth = previousPen.GetPixelWidth(this);
 
             // A pen command is skipped when the colour and width match the previous pen. This
             // avoids redundant PW commands between primitives.
             if (previousPen != null)
             {
-                if (previousPen.color.Equals(PenStyle.color) && penwidth == olwidth)//widths 
+                if (previousPen.color.Equals(PenStyle.color) && penwidth == oldwidth)//widths 
                     return;
             }
 
@@ -281,16 +281,16 @@ namespace RenderFormats
             }
 
 
-            vdArray<gPoints> mEdges = ClippingRegion.GetPolygons();
+            vdArray<gPoints> edges = ClippingRegion.GetPolygons();
 
-            if (mEdges == null)
+            if (edges == null)
                 return;
 
             // The clip window is the bounding box of all clip polygons, so non-rectangular regions
             // are approximated by their extents.
             Box clipbox = new Box();
 
-            foreach (gPoints gps in mEdges)
+            foreach (gPoints gps in edges)
                 clipbox.AddBox(gps.GetBox());
 
             mStream.Write("IW " + PointToString(clipbox.Min) + "," + PointToString(clipbox.Max) + ";");
