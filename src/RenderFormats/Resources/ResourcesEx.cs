@@ -8,12 +8,12 @@ namespace RenderFormats.Resources
     /// </summary>
     static class ResourcesEx
     {
-        private const string ResorcePath = "RenderFormats.Resources";
+        private const string ResourcePath = "RenderFormats.Resources";
         internal static string GetJavaScript(string scriptname)
         {
-            // The resource name is built under ResorcePath, so a script must be embedded in the
+            // The resource name is built under ResourcePath, so a script must be embedded in the
             // RenderFormats.Resources namespace folder to be found.
-            return vdResourceManager.GetResourceText(typeof(RenderFormats.Resources.ResourcesEx), scriptname, ResorcePath, "", false);
+            return vdResourceManager.GetResourceText(typeof(RenderFormats.Resources.ResourcesEx), scriptname, ResourcePath, "", false);
         }
 
     }
