@@ -143,10 +143,10 @@ namespace RenderFormats
                         // Width*4, so every pixel is visited once.
                         for (int bits = 0; bits < bmpdata.Stride * bmpdata.Height; bits += 4)
                         {
-                            byte val = (byte)bmpptr[bits + 3];
+                            byte val = bmpptr[bits + 3];
                             if (val == 0)
                             {
-                                rcolor = Color.FromArgb((int)bmpptr[bits + 2], (int)bmpptr[bits + 1], (int)bmpptr[bits]);
+                                rcolor = Color.FromArgb(bmpptr[bits + 2], bmpptr[bits + 1], bmpptr[bits]);
                                 break;
                             }
                         }
@@ -269,7 +269,7 @@ namespace RenderFormats
                             for (int j = 0; j < bmpdata.Width; j++)
                             {
                                 int pos = (i * bmpdata.Stride + (j * 3));
-                                Color cpixel = Color.FromArgb((int)bmpptr[pos + 2], (int)bmpptr[pos + 1], (int)bmpptr[pos]);
+                                Color cpixel = Color.FromArgb(bmpptr[pos + 2], bmpptr[pos + 1], bmpptr[pos]);
                                 if (!pdfcolors.ContainsKey(cpixel))
                                 {
                                     pdfcolors.Add(cpixel, (byte)pdfcolors.Count);
@@ -324,8 +324,7 @@ namespace RenderFormats
                         rvalue.colordata[j] = cpair.Key.G; j++;
                         rvalue.colordata[j] = cpair.Key.B; j++;
                     }
-                    BitmapData bmpdata = null;
-                    bmpdata = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
+                    BitmapData bmpdata = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height),
                                  ImageLockMode.ReadOnly, PixelFormat.Format24bppRgb);
 
                     rvalue.bytes = new byte[stride * rvalue.height];
@@ -339,7 +338,7 @@ namespace RenderFormats
                             for (int j1 = 0; j1 < bmpdata.Width; j1++)
                             {
                                 int pos = (i * bmpdata.Stride + (j1 * 3));
-                                Color cpixel = Color.FromArgb((int)bmpptr[pos + 2], (int)bmpptr[pos + 1], (int)bmpptr[pos]);
+                                Color cpixel = Color.FromArgb(bmpptr[pos + 2], bmpptr[pos + 1], bmpptr[pos]);
                                 if (pdfcolors.ContainsKey(cpixel))
                                 {
                                     rvalue.bytes[z] = pdfcolors[cpixel];
@@ -372,7 +371,7 @@ namespace RenderFormats
                 object bind = null;
                 if (sender is string)
                 {
-                    bind = (string)sender;
+                    bind = sender;
                 }
                 else
                 {
@@ -385,7 +384,7 @@ namespace RenderFormats
             {
                 object key = GetBind(sender, cImage);
                 if (!mImages.ContainsKey(key)) return null;
-                return (string)mImages[key];
+                return mImages[key];
             }
             /// <summary>
             /// Registers a key once; repeats are ignored. Files are written for bind keys only when
@@ -494,8 +493,7 @@ namespace RenderFormats
                 case vdRender.ColorDisplay.GrayScale:
                     return vdGdiPenStyle.GetGrayColor(alpha == 255 ? color : vdGdiPenStyle.FromArgb(alpha, color));
                 default:
-                    Color foreground;
-                    foreground = color;
+                    Color foreground = color;
                     if (this.FadeEffect > 0)
                     {
                         double f = this.FadeEffect / 100.0;

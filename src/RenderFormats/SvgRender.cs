@@ -700,7 +700,7 @@ namespace RenderFormats
         {
             if (IsScanMode)
                 return;
-            if (!this.PenStyle.LineType.IsDrawSolid((vdRender)this) && this.ActiveHighLightFilter == HighLightFilter.WithoutHighLightElements)
+            if (!this.PenStyle.LineType.IsDrawSolid(this) && this.ActiveHighLightFilter == HighLightFilter.WithoutHighLightElements)
             {
                 this.PenStyle.LineType.DrawPLine3d(sender, this, points,0);
             }
@@ -956,7 +956,7 @@ namespace RenderFormats
             // Glyphs are written with font-size 1, so this matrix supplies the em-height scale, turns
             // SVG's y-down glyphs to the text's y up and moves the baseline to -Ascent before the
             // current and view transforms are applied.
-            locMat.ScaleMatrix((double)style.EmHeight, -(double)style.EmHeight, 1);
+            locMat.ScaleMatrix(style.EmHeight, -style.EmHeight, 1);
             locMat.TranslateMatrix(style.TopLeftOffsetX, -(style.TopLeftOffsetY + style.Ascent));
             locMat.Multiply(CurrentMatrix);
             locMat.Multiply(this.View2OutputMatrix);
